@@ -2,8 +2,6 @@ using System.Windows.Forms;
 using MessageManager.Lib;
 using Chilkat;
 using Cisco.Unity.Connection;
-using Infragistics.Win;
-using Infragistics.Win.UltraWinGrid;
 using MessageArchiverCli.Lib;
 
 namespace MessageManager

@@ -160,6 +160,8 @@ namespace MessageManager
             pMailboxId = dt.Rows[0]["MailboxId"].ToString();
             pSmtpAddress = dt.Rows[0]["SMTPAddress"].ToString();
             pDisplayName = dt.Rows[0]["DisplayName"].ToString();
+            if (_disableNotificationDevices)
+                DisableNotificationDevicesForUser(dt.Rows[0]["ObjectID"].ToString(), pAlias);
             dt.Dispose();
             return true;
         }
