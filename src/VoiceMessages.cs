@@ -169,7 +169,10 @@ namespace MessageManager
         public bool IsMailboxOverReceiveQuota(string pCxnUserObjectId)
         {
             Logging.Info("IsMailboxOverRecieveQuota for User ObjectId");
-            if (!GetMailboxInfoForUser(pCxnUserObjectId, out string mailstoreName,out string mailboxId,out string dummy,out dummy))
+            DataTable dt;
+            var r = _connectionServer.DatabaseFunctions.FillDataTableBlocking("SELECT Alias FROM vw_Subscriber WHERE ObjectID=?", out dt, true, pCxnUserObjectId);
+            var alias = r.Successful && dt.Rows.Count == 1 ? dt.Rows[0]["Alias"].ToString() : "";
+            if (!GetMailboxInfoForUser(alias, out string mailstoreName,out string mailboxId,out string dummy,out dummy))
                 return false;
             return IsMailboxOverReceiveQuota(mailboxId, mailstoreName);
         }
@@ -348,8 +351,9 @@ namespace MessageManager
             email.RemoveHeaderField("X-CiscoUnity-Recipients");
             email.RemoveHeaderField("x-sender");
             email.RemoveHeaderField("x-receiver");
-            //mark the message as read
-            email.AddHeaderField("X-CiscoUnity-Status", "READ");
+            //mark the message as read if asked
+            if (pIsRead)
+                email.AddHeaderField("X-CiscoUnity-Status", "READ");
             if (string.IsNullOrEmpty(email.From))
                 email.From = "unityconnection";
             email.ClearTo();

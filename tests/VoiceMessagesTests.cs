@@ -39,9 +39,9 @@ namespace MessageManager.Tests
             return restore;
         }
 
-        private bool Restore(VoiceMessages pRestore, string pEmlPath, bool pAllowDuplicates = false)
+        private bool Restore(VoiceMessages pRestore, string pEmlPath, bool pAllowDuplicates = false, bool pIsRead = true)
         {
-            return pRestore.RestoreMessage_Connection(pEmlPath, _smtpAddress, _displayName, _mailstoreName, pAllowDuplicates, true);
+            return pRestore.RestoreMessage_Connection(pEmlPath, _smtpAddress, _displayName, _mailstoreName, pAllowDuplicates, pIsRead);
         }
 
         private string WriteEml(string pName, string pExtraHeader = "X-Archived: yes")
@@ -59,13 +59,14 @@ namespace MessageManager.Tests
             {
                 Assert.True(Restore(restore, WriteEml("first", "X-CiscoUnity-Recipients: old@connection.example")), restore.LastError);
                 Assert.True(Restore(restore, WriteEml("second")), restore.LastError);
-                Assert.Equal(2, restore.TotalMessagesSentToServer);
+                Assert.True(Restore(restore, WriteEml("unread"), pIsRead: false), restore.LastError);
+                Assert.Equal(3, restore.TotalMessagesSentToServer);
             }
-            Assert.Equal(2, _smtpServer.ReceivedEmailCount);
+            Assert.Equal(3, _smtpServer.ReceivedEmailCount);
             foreach (var message in _smtpServer.ReceivedEmail)
             {
                 Assert.Equal("jsmith@connection.example", message.ToAddresses[0].Address);
-                Assert.Equal("READ", message.Headers["X-CiscoUnity-Status"]);
+                Assert.Equal(message.Headers["Subject"] == "unread" ? null : "READ", message.Headers["X-CiscoUnity-Status"]);
                 Assert.Null(message.Headers["X-CiscoUnity-Recipients"]);
             }
         }
@@ -133,6 +134,13 @@ namespace MessageManager.Tests
         {
             var restore = new VoiceMessages(GlobalItems.CurrentConnectionServer);
             Assert.Equal(pOverQuota, restore.IsMailboxOverReceiveQuota(pMailboxId, "unitymbxdb1"));
+        }
+
+        [Fact]
+        public void TheReceiveQuotaCheckFindsTheMailboxByUserObjectId()
+        {
+            var restore = new VoiceMessages(GlobalItems.CurrentConnectionServer);
+            Assert.True(restore.IsMailboxOverReceiveQuota("user-mjones"));
         }
 
         [Fact]
