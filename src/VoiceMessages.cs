@@ -195,30 +195,30 @@ namespace MessageManager
                 Logging.Error(LastError);
                 return false;
             }
-            long limit;
-            if (!long.TryParse(fudt.Rows[0]["bytesize"].ToString(), out limit))
+            long byteSize;
+            if (!long.TryParse(fudt.Rows[0]["bytesize"].ToString(), out byteSize))
             {
                 LastError = "(error) parsing the bytesize limit in IsMailboxOverReceiveQuota:" + fudt.Rows[0]["bytesize"];
                 Logging.Error(LastError);
                 return false;
             }
-            long recv;
-            if (!long.TryParse(fudt.Rows[0]["Receive"].ToString(), out recv))
+            long receiveLimit;
+            if (!long.TryParse(fudt.Rows[0]["Receive"].ToString(), out receiveLimit))
             {
                 LastError = "(error) parsing the receive limit in IsMailboxOverReceiveQuota:" + fudt.Rows[0]["Receive"];
                 Logging.Error(LastError);
                 return false;
             }
-            if (recv < 0)
+            if (receiveLimit < 0)
             {
-                if (limit < 2147483000L)
+                if (byteSize < 2147483000L)
                     return false;
-                Logging.Warn("(warning) Mailbox receive limit for mailbox Id:"+pCxnMailboxId+" indicates mailbox is full.  Current size in bytes="+limit+", recieve limit set to unlimited (2,147,483,000 bytes max)");
+                Logging.Warn("(warning) Mailbox receive limit for mailbox Id:"+pCxnMailboxId+" indicates mailbox is full.  Current size in bytes="+byteSize+", recieve limit set to unlimited (2,147,483,000 bytes max)");
                 return true;
             }
-            if (limit < recv) return false;
-            Logging.Warn("(warning) Mailbox receive limit for mailbox Id:" + pCxnMailboxId + " indicates mailbox is full.  Current size in bytes=" + limit +
-              ", recieve limit in bytes=" + recv);
+            if (byteSize < receiveLimit) return false;
+            Logging.Warn("(warning) Mailbox receive limit for mailbox Id:" + pCxnMailboxId + " indicates mailbox is full.  Current size in bytes=" + byteSize +
+              ", recieve limit in bytes=" + receiveLimit);
             return true;
         }
 
