@@ -187,25 +187,25 @@ namespace MessageManager
                 return false;
             }
             var sq = "SELECT bytesize, receive FROM " + pMailstoreName + ":vw_mailbox WHERE MailboxObjectID=?";
-            DataTable fudt;
-            var r = _connectionServer.DatabaseFunctions.FillDataTableBlocking(sq, out fudt, true, pCxnMailboxId);
-            if (r.Successful == false || fudt.Rows.Count != 1)
+            DataTable dt;
+            var r = _connectionServer.DatabaseFunctions.FillDataTableBlocking(sq, out dt, true, pCxnMailboxId);
+            if (r.Successful == false || dt.Rows.Count != 1)
             {
                 LastError = "(error) in IsMailboxOverReceiveQuota fetching mailbox data:" + r; 
                 Logging.Error(LastError);
                 return false;
             }
             long byteSize;
-            if (!long.TryParse(fudt.Rows[0]["bytesize"].ToString(), out byteSize))
+            if (!long.TryParse(dt.Rows[0]["bytesize"].ToString(), out byteSize))
             {
-                LastError = "(error) parsing the bytesize limit in IsMailboxOverReceiveQuota:" + fudt.Rows[0]["bytesize"];
+                LastError = "(error) parsing the bytesize limit in IsMailboxOverReceiveQuota:" + dt.Rows[0]["bytesize"];
                 Logging.Error(LastError);
                 return false;
             }
             long receiveLimit;
-            if (!long.TryParse(fudt.Rows[0]["Receive"].ToString(), out receiveLimit))
+            if (!long.TryParse(dt.Rows[0]["Receive"].ToString(), out receiveLimit))
             {
-                LastError = "(error) parsing the receive limit in IsMailboxOverReceiveQuota:" + fudt.Rows[0]["Receive"];
+                LastError = "(error) parsing the receive limit in IsMailboxOverReceiveQuota:" + dt.Rows[0]["Receive"];
                 Logging.Error(LastError);
                 return false;
             }
@@ -246,23 +246,23 @@ namespace MessageManager
             Logging.Info("    Disabling all notification devices for user with alias="+pAlias);
             var sq =
                 "SELECT ObjectID, Type, deviceName FROM vw_NotificationDevice WHERE SubscriberObjectID=? AND Active= 1";
-            DataTable fudt;
-            var r = GlobalItems.CurrentConnectionServer.DatabaseFunctions.FillDataTableBlocking(sq, out fudt, false,
+            DataTable dt;
+            var r = GlobalItems.CurrentConnectionServer.DatabaseFunctions.FillDataTableBlocking(sq, out dt, false,
                 pCxnUserObjectId);
             if (r.Successful == false)
             {
                 Logging.Error("(error) fetching data in DisableNotificationDevicesForUser on VoiceMessages.cs:" + r);
                 return;
             }
-            if (fudt.Rows.Count == 0)
+            if (dt.Rows.Count == 0)
             {
                 Logging.Info("        No active notification devices found for this user.");
                 return;
             }
-            Logging.Info($"        Disabling {fudt.Rows.Count} notification devices for this user");
+            Logging.Info($"        Disabling {dt.Rows.Count} notification devices for this user");
             //Disable all notification devices, to prevent ridiculous number of spurious messages sent to users
             //when UC restarts
-            foreach (DataRow dr in fudt.Rows)
+            foreach (DataRow dr in dt.Rows)
             {
                 Logging.Info("            disabling device name="+ dr["deviceName"]);
                 var ndtarget = new NotificationDeviceTarget {NotificationDeviceObjectId= dr["ObjectId"].ToString(),
@@ -307,10 +307,10 @@ namespace MessageManager
             cxndb.StartNewCommand(storprocname, true);
             cxndb.AddCommandParam("pObjectID", IBM.Data.Informix.IfxType.Char, pNotificationDeviceObjectId, false, true);
             cxndb.AddCommandParam("pActive", IBM.Data.Informix.IfxType.Boolean, pActive);
-            var fudt = GlobalItems.CurrentConnectionServer.DatabaseFunctions.ExecuteProc();
-            if (fudt.Successful == false)
+            var r = GlobalItems.CurrentConnectionServer.DatabaseFunctions.ExecuteProc();
+            if (r.Successful == false)
             {
-                Logging.Error("(error) disabling notification device in ChangeActiveStateForNotificationDevice on VoiceMessages.cs:" + fudt);
+                Logging.Error("(error) disabling notification device in ChangeActiveStateForNotificationDevice on VoiceMessages.cs:" + r);
                 return false;
             }
             return true;
